@@ -7,6 +7,7 @@ using Xunit;
 // Runs the built bridge under Mono, each case in its own HOME, machine registry, temp folder and log.
 public sealed class BootstrapTests : IDisposable {
     private const string ProgramName = "TALRIVAN Acomodador DTF Pro.exe";
+    private const string BridgeName = "TALRIVAN-Acomodador-DTF-Pro-Setup-1.32.50.exe";
     private readonly string work = Directory.CreateTempSubdirectory("talrivan-pruebas-").FullName;
 
     public void Dispose() {
@@ -79,6 +80,11 @@ public sealed class BootstrapTests : IDisposable {
         Assert.Equal(1, Run(root, null, true, "--talrivan-auto-update"));
         Assert.Contains("No se encontró la instalación existente", Log(root));
         Assert.False(Directory.Exists(Path.Combine(root, "home", ".local", "share", "Programs")));
+
+        string package = Path.Combine(root, "tmp", BridgeName);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, BridgeName), package);
+        Assert.Equal(1, RunBridge(package, root, null, true));
+        Assert.False(Directory.Exists(Path.Combine(root, "home", ".local", "share", "Programs")));
     }
 
     [Fact]
@@ -111,14 +117,22 @@ public sealed class BootstrapTests : IDisposable {
 
     private static void AssertRestarted(string folder) {
         string trace = Path.Combine(folder, "talrivan-arranques.txt");
-        for (int i = 0; i < 100 && !File.Exists(trace); i++) Thread.Sleep(100);
-        Assert.Equal("--updated", File.ReadAllText(trace).Trim());
+        string text = "";
+        for (int i = 0; i < 100 && !text.EndsWith("\n"); i++) {
+            Thread.Sleep(100);
+            if (File.Exists(trace)) text = File.ReadAllText(trace);
+        }
+        Assert.Equal("--updated", text.Trim());
     }
 
     // Starts the bridge; where a dialog is expected, waits for it and closes it with Return as a user would.
     private static int Run(string root, string installDirectory, bool dialog, params string[] args) {
+        return RunBridge(Path.Combine(AppContext.BaseDirectory, BridgeName), root, installDirectory, dialog, args);
+    }
+
+    private static int RunBridge(string bridge, string root, string installDirectory, bool dialog, params string[] args) {
         ProcessStartInfo info = new ProcessStartInfo("mono");
-        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "TALRIVAN-Acomodador-DTF-Pro-Setup-1.32.50.exe"));
+        info.ArgumentList.Add(bridge);
         foreach (string arg in args) info.ArgumentList.Add(arg);
         info.Environment["HOME"] = Path.Combine(root, "home");
         info.Environment["MONO_REGISTRY_PATH"] = Path.Combine(root, "registro");
