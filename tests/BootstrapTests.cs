@@ -8,6 +8,7 @@ using Xunit;
 public sealed class BootstrapTests : IDisposable {
     private const string ProgramName = "TALRIVAN Acomodador DTF Pro.exe";
     private const string BridgeName = "TALRIVAN-Acomodador-DTF-Pro-Setup-1.32.50.exe";
+    private static readonly string BuiltBridge = Path.Combine(AppContext.BaseDirectory, BridgeName);
     private readonly string work = Directory.CreateTempSubdirectory("talrivan-pruebas-").FullName;
 
     public void Dispose() {
@@ -82,7 +83,7 @@ public sealed class BootstrapTests : IDisposable {
         Assert.False(Directory.Exists(Path.Combine(root, "home", ".local", "share", "Programs")));
 
         string package = Path.Combine(root, "tmp", BridgeName);
-        File.Copy(Path.Combine(AppContext.BaseDirectory, BridgeName), package);
+        File.Copy(BuiltBridge, package);
         Assert.Equal(1, RunBridge(package, root, null, true));
         Assert.False(Directory.Exists(Path.Combine(root, "home", ".local", "share", "Programs")));
     }
@@ -125,11 +126,11 @@ public sealed class BootstrapTests : IDisposable {
         Assert.Equal("--updated", text.Trim());
     }
 
-    // Starts the bridge; where a dialog is expected, waits for it and closes it with Return as a user would.
     private static int Run(string root, string installDirectory, bool dialog, params string[] args) {
-        return RunBridge(Path.Combine(AppContext.BaseDirectory, BridgeName), root, installDirectory, dialog, args);
+        return RunBridge(BuiltBridge, root, installDirectory, dialog, args);
     }
 
+    // Starts the bridge; where a dialog is expected, waits for it and closes it with Return as a user would.
     private static int RunBridge(string bridge, string root, string installDirectory, bool dialog, params string[] args) {
         ProcessStartInfo info = new ProcessStartInfo("mono");
         info.ArgumentList.Add(bridge);
